@@ -1,0 +1,9 @@
+namespace Evritra.VantageService.InstallerHelper.StateMachine
+{
+    public enum InstallStateTrigger
+    {
+        InstallCommand,
+        SvcExited,
+        ActionDone
+    }
+}
