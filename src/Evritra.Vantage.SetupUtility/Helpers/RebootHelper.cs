@@ -21,7 +21,7 @@ namespace Evritra.Vantage.SetupUtility.Helpers
                 var kept = new List<string>();
                 for (var i = 0; i + 1 < operations.Length; i += 2)
                 {
-                    if (operations[i + 1].Length == 0 &&
+                    if (string.IsNullOrEmpty(operations[i + 1]) &&
                         operations[i].IndexOf(VantageServiceFolder, StringComparison.OrdinalIgnoreCase) >= 0)
                         continue;
                     kept.Add(operations[i]);
