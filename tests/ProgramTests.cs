@@ -70,7 +70,7 @@ namespace Evritra.Vantage.InstallerHelper.Tests
         }
 
         [Fact]
-        public void UntrustedClientGetsAnEmptyResponseOnThePipe()
+        public async Task UntrustedClientGetsAnEmptyResponseOnThePipe()
         {
             var service = new InstallerHelperService(new ManualResetEvent(false));
             service.Start();
@@ -80,7 +80,9 @@ namespace Evritra.Vantage.InstallerHelper.Tests
                 {
                     client.Connect(5000);
                     new BinaryWriter(client).Write("{\"Contract\":\"VantageServiceInstall\",\"Command\":\"GetStatus\"}");
-                    Assert.Equal("", new BinaryReader(client).ReadString());
+                    var response = Task.Run(() => new BinaryReader(client).ReadString());
+                    Assert.Same(response, await Task.WhenAny(response, Task.Delay(5000)));
+                    Assert.Equal("", await response);
                 }
             }
             finally
