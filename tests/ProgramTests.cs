@@ -66,7 +66,7 @@ namespace Evritra.Vantage.InstallerHelper.Tests
             Assert.Equal(InstallState.Installing, InstallStatemachine.Instance.State);
 
             var unknown = VantageServiceInstallResponder.HandleCommand("Uninstall", "");
-            Assert.Equal((404, "CommandNotSupported"), (unknown.ErrorCode, unknown.ErrorDesc));
+            Assert.Equal((404, "CommandNotSupported", ResponseType.Failed), (unknown.ErrorCode, unknown.ErrorDesc, unknown.Type));
         }
 
         [Fact]

@@ -4,7 +4,8 @@ namespace Evritra.VantageService.Utilities.Contract
 {
     public enum ResponseType
     {
-        Success
+        Success,
+        Failed
     }
 
     public class Response

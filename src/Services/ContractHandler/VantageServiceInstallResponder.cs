@@ -37,6 +37,7 @@ namespace Evritra.VantageService.InstallerHelper.Services.ContractHandler
                 default:
                     response.ErrorCode = 404;
                     response.ErrorDesc = "CommandNotSupported";
+                    response.Type = ResponseType.Failed;
                     break;
             }
             return response;
