@@ -47,7 +47,7 @@ namespace Evritra.VantageService.InstallerHelper
 
         private static void OnInstallTriggered(object sender, EventArgs eventArgs)
         {
-            Evritra.VantageService.InstallerHelper.Install.Installer.Install(_launchParam.TempFolder, _launchParam.InstallFolder);
+            Installer.Install(_launchParam.TempFolder, _launchParam.InstallFolder);
             InstallStatemachine.Instance.Fire(InstallStateTrigger.ActionDone);
         }
 
